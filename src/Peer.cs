@@ -59,8 +59,7 @@ public class Peer
         _listener.Start();
         Console.WriteLine($"[info] Nasłuchuje na: 127.0.0.1:{_port}");
 
-        // running is checked only after an accept completes, so after "!exit" this loop still
-        // waits for one more connection.
+        // StartChat stops the listener when the chat ends, which ends a waiting accept.
         while (running)
         {
             try
@@ -73,7 +72,7 @@ public class Peer
             catch (Exception e)
             // Obsługa błędu dla nieoczekiwanych problemów przy próbie nasłuchiwania określonego portu.
             {
-                Console.WriteLine("[błąd] Wystąpił nieoczekiwany błąd przy nasłuchiwaniu: "+e.Message);
+                if (running) Console.WriteLine("[błąd] Wystąpił nieoczekiwany błąd przy nasłuchiwaniu: "+e.Message);
             }
         }
     }
@@ -112,17 +111,15 @@ public class Peer
     {
         try
         {
-            ClearConsoleLine();
-            // Needs CursorTop >= 1; at row 0 SetCursorPosition throws ArgumentOutOfRangeException,
-            // which is caught here.
-            Console.SetCursorPosition(0, Console.CursorTop - 1);
+            // Clears the prompt's row without reading Console.CursorTop: while ReadLine waits, that
+            // read waits for the terminal's answer on standard input. The message takes that row.
+            Console.Write("\r" + new string(' ', Console.WindowWidth - 1) + "\r");
 
-            // This does not return, so "!exit" is also printed below as an info line after the
-            // end-of-session notice.
             if (contentData.Message == "!exit")
             {
                 running = false;
-                Console.WriteLine($"\n[info] Użytkownik {contentData.Sender} zakończył sesję");
+                Console.WriteLine($"[info] Użytkownik {contentData.Sender} zakończył sesję");
+                return;
             }
 
             // The reply text does not contain the join phrase, so it triggers no reply back.
@@ -131,14 +128,15 @@ public class Peer
             {
                 SendMessage("jest online! Przywitaj się :D", false).Wait();
             }
+            userOnline = true;
 
             if (contentData.ByUser)
             {
-                Console.WriteLine($"\n[{contentData.SentAt}] {contentData.Sender}: {contentData.Message}");
+                Console.WriteLine($"[{contentData.SentAt}] {contentData.Sender}: {contentData.Message}");
             }
             else
             {
-                Console.WriteLine($"\n[info] [{contentData.SentAt}] Użytkownik {contentData.Sender} {contentData.Message}");
+                Console.WriteLine($"[info] [{contentData.SentAt}] Użytkownik {contentData.Sender} {contentData.Message}");
             }
 
             Console.Write("> ");
@@ -182,6 +180,7 @@ public class Peer
             // ReadLine returns null when input ends, and that is sent as an empty user message.
             await SendMessage(message ?? "", true);
         }
+        _listener.Stop();
     }
     // SendMessage(message, by_user) - Metoda wychodząca poza wątek, używana do wysyłania wiadomości z użytkownika lub innych powiadomień. Tworzy ona nowego TCPClienta oraz tworzy odpowiedni kontekst w postaci klasy Content. Odbiorca otrzyma informacje o nadawcy.
     private async Task SendMessage(string message, bool by_user)
