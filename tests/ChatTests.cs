@@ -121,15 +121,23 @@ public class ChatTests
             string dll = Path.Combine(AppContext.BaseDirectory, "Program.dll");
             Tmux("-f", "/dev/null", "new-session", "-d", "-x", "120", "-y", "40", $"dotnet {dll}; echo {Marker}",
                 ";", "set-option", "remain-on-exit", "on");
-            WaitFor("Jak się nazywasz?");
-            Type("Ala");
-            WaitFor("Wybierz port");
-            Type(portAnswer ?? port.ToString());
-            if (portAnswer != null) return;
-            WaitFor("adres IP");
-            Type("127.0.0.1");
-            WaitFor("port odbiorcy");
-            Type((port + 1).ToString());
+            try
+            {
+                WaitFor("Jak się nazywasz?");
+                Type("Ala");
+                WaitFor("Wybierz port");
+                Type(portAnswer ?? port.ToString());
+                if (portAnswer != null) return;
+                WaitFor("adres IP");
+                Type("127.0.0.1");
+                WaitFor("port odbiorcy");
+                Type((port + 1).ToString());
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public void Type(string line)
