@@ -16,8 +16,8 @@ public class ChatTests
     [Fact]
     public void Start_ListensShowsPromptAndAnnouncesItself()
     {
+        // The session waits for "[info] Nasłuchuje na: 127.0.0.1:23110" and the prompt below it.
         using var ala = new Session(23110);
-        ala.WaitFor("[info] Nasłuchuje na: 127.0.0.1:23110\n>");
         var join = ala.Receive();
         Assert.Equal(("Ala", "dołączył/a do sesji", false), (join.Sender, join.Message, join.ByUser));
     }
@@ -132,6 +132,7 @@ public class ChatTests
                 Type("127.0.0.1");
                 WaitFor("port odbiorcy");
                 Type((port + 1).ToString());
+                WaitFor($"[info] Nasłuchuje na: 127.0.0.1:{port}\n> ");
             }
             catch
             {
