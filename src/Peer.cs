@@ -87,7 +87,7 @@ public class Peer
             // SendMessage opens one connection per message and writes the JSON with no line
             // terminator. ReadLineAsync returns that text when the sender closes the connection,
             // and the next call returns null.
-            while (running)
+            while (true)
             {
                 // Przy użyciu niskiego poziomu TCP zczytuje odczyt np. JSON a następnie tworzy ContentData na jego podstawie.
                 string? message = await reader.ReadLineAsync();
@@ -187,7 +187,7 @@ public class Peer
     {
         try
         {
-            TcpClient client = new TcpClient();
+            using TcpClient client = new TcpClient();
             await client.ConnectAsync(_targetIp, _targetPort);
 
             Content data = new Content
@@ -217,7 +217,7 @@ public class Peer
         }
         catch (Exception e)
         {
-            if (userOnline) Console.WriteLine("[błąd] Nie udało się wysłać wiadomości: "+e.Message);
+            if (userOnline || by_user) Console.WriteLine("[błąd] Nie udało się wysłać wiadomości: "+e.Message);
         }
     }
     #endregion

@@ -90,13 +90,18 @@ public class ChatTests
         Assert.DoesNotContain("!exit", screen);
     }
 
-    [Fact]
-    public void FailedSendAfterPeerWasOnline_IsReported()
+    [Theory]
+    [InlineData(23180, true)]
+    [InlineData(23190, false)]
+    public void FailedSend_IsReportedWhetherOrNotThePeerWasOnline(int port, bool peerWasOnline)
     {
-        using var ala = new Session(23180);
+        using var ala = new Session(port);
         ala.Receive();
-        ala.Send(Json("czesc", true));
-        ala.WaitFor("Bob: czesc");
+        if (peerWasOnline)
+        {
+            ala.Send(Json("czesc", true));
+            ala.WaitFor("Bob: czesc");
+        }
         ala.Peer.Stop();
         ala.Type("halo?");
         ala.WaitFor("[błąd] Nie udało się wysłać wiadomości");
